@@ -1,0 +1,14 @@
+using System.IO;
+using System.Security.Cryptography;
+
+namespace FenvaVia
+{
+  /// <summary>
+  /// File download state
+  /// </summary>
+  enum FileDownloadState
+  {
+    MustDownload,
+    None
+  }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Net.Sockets;
+using Microsoft.Win32;
+
+namespace FenvaVia
+{
+  static class Program
+  {
+    /// <summary>
+    /// The main entry point for the application.
+    /// </summary>
+    [STAThread]
+    static void Main()
+    {
+      System.Windows.Forms.Application.EnableVisualStyles();
+      System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+      System.Windows.Forms.Application.Run(new MainForm());
+    }
+  }
+}
