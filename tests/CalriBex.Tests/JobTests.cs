@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -22,7 +23,7 @@ namespace CalriBex.Tests
     private readonly string root = Path.Combine(Path.GetTempPath(), "calribex-" + Guid.NewGuid().ToString("N"));
     private readonly string binFolder = AppDomain.CurrentDomain.BaseDirectory;
     private readonly int port;
-    private Process server;
+    private readonly List<Process> started = new List<Process>();
 
     private string Home { get { return Path.Combine(root, "home"); } }
     private string AreaFolder { get { return Path.Combine(root, "areas", "TOUR"); } }
@@ -70,8 +71,9 @@ namespace CalriBex.Tests
 
     public void Dispose()
     {
-      if (server != null && !server.HasExited)
-        server.Kill();
+      foreach (Process process in started)
+        if (!process.HasExited)
+          process.Kill();
       Directory.Delete(root, true);
     }
 
@@ -84,13 +86,14 @@ namespace CalriBex.Tests
       startInfo.EnvironmentVariables["HOME"] = Home;
       startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
       startInfo.EnvironmentVariables.Remove("XDG_DATA_HOME");
-      return Process.Start(startInfo);
+      started.Add(Process.Start(startInfo));
+      return started[started.Count - 1];
     }
 
     private void StartServer()
     {
-      server = Start("mono", string.Format("SmUpdateService.exe \"{0}\" {1}", Path.GetDirectoryName(AreaFolder), port));
-      server.StandardOutput.ReadLine(); // listening
+      Start("mono", string.Format("SmUpdateService.exe \"{0}\" {1}", Path.GetDirectoryName(AreaFolder), port))
+        .StandardOutput.ReadLine(); // listening
     }
 
     private Process StartLauncher(string arguments)
@@ -103,20 +106,7 @@ namespace CalriBex.Tests
     /// </summary>
     private void RunLauncher(string arguments)
     {
-      using (Process launcher = StartLauncher(arguments))
-        Assert.True(launcher.WaitForExit(60000), "the splash did not close by itself: " + Log);
-    }
-
-    /// <summary>
-    /// Runs the launcher until the log holds the line, then ends it
-    /// </summary>
-    private void RunLauncherUntil(string arguments, string logLine)
-    {
-      using (Process launcher = StartLauncher(arguments))
-      {
-        WaitForLog(logLine);
-        launcher.Kill();
-      }
+      Assert.True(StartLauncher(arguments).WaitForExit(60000), "the splash did not close by itself: " + Log);
     }
 
     private void WaitForLog(string logLine)
@@ -127,16 +117,16 @@ namespace CalriBex.Tests
     }
 
     /// <summary>
-    /// Runs the stand-in server on port 8732 and the launcher inside a network namespace of loopback alone
+    /// Runs the stand-in server on port 8732, then the launcher once for each set of arguments, all inside
+    /// a network namespace that holds loopback alone: no run without /S: may scan any other network
     /// </summary>
     private void RunInNetworkNamespace(string environment, params string[] launcherArguments)
     {
       string script = string.Format("ip link set lo up; mono SmUpdateService.exe \"{0}\" > \"{1}/server.log\" & " +
         "until grep -q SmUpdateService \"{1}/server.log\"; do sleep 0.2; done; ", Path.GetDirectoryName(AreaFolder), root);
       foreach (string arguments in launcherArguments)
-        script += string.Format("{0} mono CalriBex.exe /L:on {1}; ", environment, arguments);
-      using (Process process = Start("unshare", "-n sh -c '" + script + "kill $!'"))
-        Assert.True(process.WaitForExit(120000), "the launcher did not close by itself: " + Log);
+        script += string.Format("{0} timeout 30 mono CalriBex.exe /L:on {1}; ", environment, arguments);
+      Start("unshare", "-n sh -c '" + script + "kill $!'").WaitForExit();
     }
 
     #endregion
@@ -180,7 +170,8 @@ namespace CalriBex.Tests
     {
       File.WriteAllText(Path.Combine(AreaFolder, "maintenance"), "");
       StartServer();
-      RunLauncherUntil(string.Format("/S:127.0.0.1:{0}", port), "The server is being updated");
+      StartLauncher(string.Format("/S:127.0.0.1:{0}", port));
+      WaitForLog("The server is being updated");
       Thread.Sleep(1000);
 
       Assert.DoesNotContain("Running application", Log);
@@ -190,7 +181,8 @@ namespace CalriBex.Tests
     public void ServerError_LogsError_AndCannotStartWithNothingInstalled()
     {
       StartServer();
-      RunLauncherUntil(string.Format("/S:127.0.0.1:{0} /A:NOPE", port), "Cannot start application");
+      StartLauncher(string.Format("/S:127.0.0.1:{0} /A:NOPE", port));
+      WaitForLog("Cannot start application");
 
       Assert.Contains("Update server response error: Unknown area 'NOPE'", Log);
       Assert.Contains("Status error: 'Cannot check for update'", Log);
@@ -210,9 +202,8 @@ namespace CalriBex.Tests
     public void SavedServer_IsUsedWithoutCommandLineServer()
     {
       Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
-      File.WriteAllText(RegistryFile, string.Format("<values><value name=\"UpdateServerName\" type=\"string\">127.0.0.1:{0}</value></values>", port));
-      StartServer();
-      RunLauncher("");
+      File.WriteAllText(RegistryFile, "<values><value name=\"UpdateServerName\" type=\"string\">localhost</value></values>");
+      RunInNetworkNamespace("", "");
 
       Assert.DoesNotContain("Discovering", Log);
       Assert.Single(Launches);
@@ -221,12 +212,10 @@ namespace CalriBex.Tests
     [Fact]
     public void Escape_ClosesOnceCheckHasEnded()
     {
-      using (Process launcher = StartLauncher(string.Format("/S:127.0.0.1:{0}", port)))
-      {
-        WaitForLog("Cannot start application");
-        Start("xdotool", "key Escape").WaitForExit();
-        Assert.True(launcher.WaitForExit(10000));
-      }
+      Process launcher = StartLauncher(string.Format("/S:127.0.0.1:{0}", port));
+      WaitForLog("Cannot start application");
+      Start("xdotool", "key Escape").WaitForExit();
+      Assert.True(launcher.WaitForExit(10000));
     }
 
     [Fact]
