@@ -51,7 +51,7 @@ namespace CalriBex.Tests
     }
 
     /// <summary>
-    /// An area of two bin files, one in a subfolder, a splash logo and a run module that closes the splash itself
+    /// An area of two bin files, one in a subfolder, a splash logo and a run module that leaves closing the splash to the launcher
     /// </summary>
     public JobTests()
     {
