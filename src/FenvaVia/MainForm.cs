@@ -209,7 +209,7 @@ namespace FenvaVia
       }
       catch (Exception e)
       {
-        WriteLogMessage(String.Format("Error on update: {0}", e.ToString()));
+        WriteLogMessage("Error on update: {0}", e.ToString());
       }
 
       if (processingStep == ProcessingStep.Checking)
@@ -258,7 +258,7 @@ namespace FenvaVia
         catch (Exception e)
         {
           ShowAction(ActionCode.CloseButton, "Cannot start application");
-          WriteLogMessage(String.Format("Error at start application: {0}", e.ToString()));
+          WriteLogMessage("Error at start application: {0}", e.ToString());
         }
       }
     }
@@ -393,7 +393,7 @@ namespace FenvaVia
             }
           }
           else
-            WriteLogMessage(String.Format("Update server response error: {0}", updatePlan.Error));
+            WriteLogMessage("Update server response error: {0}", updatePlan.Error);
         }
         else
           WriteLogMessage(String.Format("UpdatePlan request status code: {0}", updatePlanRequest.StatusCode));
@@ -450,8 +450,8 @@ namespace FenvaVia
       {
         if (File.Exists(splashFileName))
         {
-          using (FileStream fs = File.Open(splashFileName, FileMode.Open))
-            pictureBox.Image = Image.FromStream(fs);
+          // the image reads its stream for as long as it is shown: keep the bytes in memory, not the file open
+          pictureBox.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(splashFileName)));
         }
       }
       catch (Exception)
