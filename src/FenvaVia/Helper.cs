@@ -68,7 +68,7 @@ namespace FenvaVia
       return null;
     }
 
-    public static Uri BuildServerUrl(string address, int defauldPort)
+    public static Uri BuildServerUrl(string address, int defaultPort)
     {
       if (address == null)
         throw new ArgumentNullException("address");
@@ -77,7 +77,7 @@ namespace FenvaVia
       string[] aAddress = address.Split(":".ToCharArray());
 
       if (aAddress.Length == 1)
-        uriBuilder = new UriBuilder("http", aAddress[0], defauldPort);
+        uriBuilder = new UriBuilder("http", aAddress[0], defaultPort);
       else if (aAddress.Length == 2)
         uriBuilder = new UriBuilder("http", aAddress[0], int.Parse(aAddress[1]));
       else
@@ -86,7 +86,7 @@ namespace FenvaVia
       return uriBuilder.Uri;
     }
 
-    public static bool CheckServerAvialable(Uri serverUrl)
+    public static bool CheckServerAvailable(Uri serverUrl)
     {
       try
       {
@@ -261,7 +261,7 @@ namespace FenvaVia
 
 
     public delegate void ServerConnectProgressDelegate(int count, int total);
-    public static List<IPAddress> CheckServerConnectRange(IPAddress server, int start, int end, int defauldPort, ServerConnectProgressDelegate callback)
+    public static List<IPAddress> CheckServerConnectRange(IPAddress server, int start, int end, int defaultPort, ServerConnectProgressDelegate callback)
     {
       bool newMaxRunningSockets = Environment.OSVersion.Version.Major >= 6;
       int maxRunningSockets = newMaxRunningSockets ? 256 : 10;
@@ -289,7 +289,7 @@ namespace FenvaVia
             if (start <= end)
             {
               ipBytes[3] = (byte)start++;
-              IPEndPoint fullServerIP = new IPEndPoint(new IPAddress(ipBytes), defauldPort);
+              IPEndPoint fullServerIP = new IPEndPoint(new IPAddress(ipBytes), defaultPort);
 
               Interlocked.Increment(ref runningSocketsCount);
               Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);

@@ -22,7 +22,7 @@ namespace FenvaVia
     private const string currentBinFolder = "bin";
     private const string currentLogFile = "details.log";
     private const string currentSplashFile = "splash.pic";
-    private const int updateServerDefauldPort = 8732;
+    private const int updateServerDefaultPort = 8732;
     private const string updateServerServiceName = "SmUpdateService/";
 
     #endregion
@@ -176,7 +176,7 @@ namespace FenvaVia
           string updateServer = Helper.GetUpdateServerRegistryValue();
           if (!String.IsNullOrEmpty(updateServer))
           {
-            Uri updateServerUrl = new Uri(Helper.BuildServerUrl(updateServer, updateServerDefauldPort), updateServerServiceName);
+            Uri updateServerUrl = new Uri(Helper.BuildServerUrl(updateServer, updateServerDefaultPort), updateServerServiceName);
             if (!DoUpdate(updateServerUrl))
             {
               DateTime? lastCheckUpdateDate = Helper.GetLastCheckUpdateDate();
@@ -202,7 +202,7 @@ namespace FenvaVia
         }
         else
         {
-          Uri updateServerUrl = new Uri(Helper.BuildServerUrl(updateServerArg, updateServerDefauldPort), updateServerServiceName);
+          Uri updateServerUrl = new Uri(Helper.BuildServerUrl(updateServerArg, updateServerDefaultPort), updateServerServiceName);
           if (!DoUpdate(updateServerUrl))
             WriteLogMessage("Error with update server from command line: '{0}', Step: {1}", updateServerArg, processingStep);
         }
@@ -289,7 +289,7 @@ namespace FenvaVia
 
           // set last server check settings
           Helper.SetLastCheckUpdateDate(dtCheckUpdate);
-          Helper.SetActiveUpdateServer(serverUrl.Host, serverUrl.Port != updateServerDefauldPort ? serverUrl.Port : (int?)null);
+          Helper.SetActiveUpdateServer(serverUrl.Host, serverUrl.Port != updateServerDefaultPort ? serverUrl.Port : (int?)null);
 
           if (String.IsNullOrEmpty(updatePlan.Error))
           {
@@ -416,13 +416,13 @@ namespace FenvaVia
           {
             ShowAction(ActionCode.MessageNoLog, String.Format("Discovering update server: {0}%...", Convert.ToInt32(count * 100 / total)));
           };
-          List<IPAddress> availAddressList = Helper.CheckServerConnectRange(localHostIpAddress, 1, 255, updateServerDefauldPort, progressDelegate);
+          List<IPAddress> availAddressList = Helper.CheckServerConnectRange(localHostIpAddress, 1, 255, updateServerDefaultPort, progressDelegate);
           foreach (IPAddress ipAddress in availAddressList)
           {
             ShowAction(ActionCode.MessageNoLog, "Discovering update server: checking address...");
             WriteLogDetails("Checking server address '{0}'...", ipAddress);
-            Uri serviceUrl = new Uri(new Uri(String.Format("http://{0}:{1}", ipAddress.ToString(), updateServerDefauldPort)), updateServerServiceName);
-            if (Helper.CheckServerAvialable(serviceUrl)) // is service answer?
+            Uri serviceUrl = new Uri(new Uri(String.Format("http://{0}:{1}", ipAddress.ToString(), updateServerDefaultPort)), updateServerServiceName);
+            if (Helper.CheckServerAvailable(serviceUrl)) // is service answer?
             {
               WriteLogDetails("Update server address '{0}': OK", ipAddress);
               Helper.SetUpdateServerRegistryValue(ipAddress.ToString());
