@@ -279,8 +279,7 @@ namespace FenvaVia
         long checkedSocketsCount = 0;
 
         bool processed = false;
-        DateTime timeBreak = DateTime.Now;
-        DateTime endTime = timeBreak.Add(timeout);
+        DateTime endTime = DateTime.Now.Add(timeout);
         int lastCheckedSocketsCount = -1;
         while (!processed && DateTime.Now < endTime)
         {
@@ -310,8 +309,7 @@ namespace FenvaVia
               ,s);
 
               //reset timeout when we keep making requests
-              DateTime now = DateTime.Now;
-              endTime = now.Add(timeout);
+              endTime = DateTime.Now.Add(timeout);
             }
           }
           Thread.Sleep(20);

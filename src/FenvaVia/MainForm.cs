@@ -231,7 +231,7 @@ namespace FenvaVia
           RunModuleInfo runModuleInfo = RunModuleInfo.Load(FolderApplication, false);
 
           if (runModuleInfo == null)
-            throw new Exception(String.Format("Cannot find {0}", "runmodule.xml"));
+            throw new Exception(String.Format("Cannot find {0}", RunModuleInfo.runModuleConfigFileName));
 
           if (String.IsNullOrEmpty(runModuleInfo.Module))
             throw new Exception("Execute module name field is empty");
@@ -414,7 +414,7 @@ namespace FenvaVia
           // Search update server on local lan  by check ip = {0.0.0.1} -- {0.0.0.255} port = 8732
           Helper.ServerConnectProgressDelegate progressDelegate = delegate(int count, int total)
           {
-            ShowAction(ActionCode.MessageNoLog, String.Format("Discovering update server: {0}%...", Convert.ToInt32(count * 100 / total)));
+            ShowAction(ActionCode.MessageNoLog, String.Format("Discovering update server: {0}%...", count * 100 / total));
           };
           List<IPAddress> availAddressList = Helper.CheckServerConnectRange(localHostIpAddress, 1, 255, updateServerDefaultPort, progressDelegate);
           foreach (IPAddress ipAddress in availAddressList)
@@ -652,7 +652,7 @@ namespace FenvaVia
     void IDisposable.Dispose()
     {
       if (webResponse != null)
-        ((IDisposable)webResponse).Dispose();
+        webResponse.Dispose();
     }
 
     #endregion IDisposable Members
