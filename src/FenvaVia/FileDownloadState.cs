@@ -1,6 +1,3 @@
-using System.IO;
-using System.Security.Cryptography;
-
 namespace FenvaVia
 {
   /// <summary>

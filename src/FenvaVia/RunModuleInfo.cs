@@ -1,9 +1,6 @@
 using System;
-using System.Linq;
 using System.Xml;
 using System.IO;
-using System.Net.Sockets;
-using Microsoft.Win32;
 
 namespace FenvaVia
 {
